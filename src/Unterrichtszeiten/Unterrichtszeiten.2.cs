@@ -33,6 +33,9 @@ namespace Unterrichtszeiten
 
     protected override void OnRenderToolStripBorder(ToolStripRenderEventArgs e) { }
 
+    // The strip is flat in its own BackColor, which follows the theme.
+    protected override void OnRenderToolStripBackground(ToolStripRenderEventArgs e) => e.Graphics.Clear(e.BackColor);
+
     protected override void OnRenderButtonBackground(ToolStripItemRenderEventArgs e)
     {
       bool checked_ = e.Item is ToolStripButton { Checked: true };
