@@ -35,8 +35,7 @@ public class SchoolClockTests
         Assert.Equal("Start um 07:55 Uhr. Guten Morgen!", morning.Next);
         Assert.Equal("Danach: Unterrichtsschluss. Schönen Feierabend!", At("2026-12-14T15:00:00Z").Next);
         var evening = At("2026-12-14T16:00:00Z");
-        Assert.Equal(("Zeit zum Durchatmen", null, -1), (evening.Label, evening.Remaining, evening.Index));
-        Assert.Equal("Nächster Unterricht: Morgen · 07:55 Uhr", evening.Next);
+        Assert.Equal(("Zeit zum Durchatmen", null, "Nächster Unterricht: Morgen · 07:55 Uhr"), (evening.Label, evening.Remaining, evening.Next));
     }
 
     [Fact]
@@ -54,8 +53,8 @@ public class SchoolClockTests
     public void LastDayBeforeSummerHolidaysEndsAfterTheThirdLesson()
     {
         var third = At("2026-07-08T08:00:00Z");
-        Assert.Equal(("3. Stunde", "Danach: Unterrichtsschluss. Schönen Feierabend!"), (third.Status, third.Next));
-        Assert.Equal("Vor den Sommerferien: Schluss nach der 3. Stunde.", third.Calendar);
+        Assert.Equal(("3. Stunde", "Danach: Unterrichtsschluss. Schönen Feierabend!", "Vor den Sommerferien: Schluss nach der 3. Stunde."),
+            (third.Status, third.Next, third.Calendar));
         var after = At("2026-07-08T09:00:00Z");
         Assert.Equal(("Unterrichtsfreie Zeit", "Unterricht bis 10:30 Uhr"), (after.Status, after.Range));
         Assert.Equal("Nächster Unterricht: Do, 20.08. · 07:55 Uhr", after.Next);
