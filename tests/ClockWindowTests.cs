@@ -6,7 +6,9 @@ public class ClockWindowTests
     [Fact]
     public void SettingsOutliveARestart()
     {
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName);
+        var home = Path.Combine(Path.GetTempPath(), "Unterrichtszeiten.Tests");
+        if (Directory.Exists(home)) Directory.Delete(home, true);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
         var window = new ClockWindow();
         window.Show();
         var small = window.Bounds;
