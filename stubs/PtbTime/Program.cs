@@ -14,7 +14,8 @@ app.Map("/time", async (HttpContext context) =>
     {
         var message = await socket.ReceiveAsync(buffer, context.RequestAborted);
         if (message.MessageType == WebSocketMessageType.Close) break;
-        var c = JsonDocument.Parse(buffer.AsMemory(0, message.Count)).RootElement.GetProperty("c").GetInt64();
+        using var request = JsonDocument.Parse(buffer.AsMemory(0, message.Count));
+        var c = request.RootElement.GetProperty("c").GetInt64();
         var answer = JsonSerializer.SerializeToUtf8Bytes(new { c, s = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() });
         await socket.SendAsync(answer, WebSocketMessageType.Text, true, context.RequestAborted);
     }
