@@ -38,15 +38,15 @@ namespace Unterrichtszeiten
 
     protected override void OnRenderButtonBackground(ToolStripItemRenderEventArgs e)
     {
-      bool checked_ = e.Item is ToolStripButton { Checked: true };
-      if (!e.Item.Selected && !e.Item.Pressed && !checked_)
+      bool isChecked = e.Item is ToolStripButton { Checked: true };
+      if (!e.Item.Selected && !e.Item.Pressed && !isChecked)
         return;
       // Arm order matters: close stays red even when checked, and checked yellow beats the hover
       // shades.
       Color fill = e.Item.Name switch
       {
         "close" => Color.FromArgb(194, 45, 48),
-        _ when checked_ => Color.FromArgb(245, 214, 0),
+        _ when isChecked => Color.FromArgb(245, 214, 0),
         _ when Dark(e.Item) => Color.FromArgb(64, 69, 65),
         _ => Color.FromArgb(224, 226, 220),
       };
